@@ -59,7 +59,7 @@ namespace BrineDor.Launcher {
         // Escape for JSON string values embedded in status.json.
         public static string Escape(string s) {
             if (s == null) return "";
-            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            return Regex.Replace(s.Replace("\\", "\\\\").Replace("\"", "\\\""), @"[\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace BrineDor.Launcher {
@@ -51,14 +52,14 @@ namespace BrineDor.Launcher {
                 Native.SendMessage(par, Native.WM_COMMAND, msg, combo);
             } catch { }
         }
-        // Match: equal, or the current text contains a wanted string (case-insensitive).
+        // Match: equal, or the current text contains a wanted string, not as part of a longer number (case-insensitive).
         public static bool TextMatches(string cur, params string[] wants) {
             string a = (cur ?? "").Trim();
             if (a.Length == 0) return false;
             foreach (string w in wants) {
                 if (string.IsNullOrWhiteSpace(w)) continue;
                 if (string.Equals(a, w, StringComparison.OrdinalIgnoreCase)) return true;
-                if (a.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (Regex.IsMatch(a, @"(?<!\d)" + Regex.Escape(w) + @"(?!\d)", RegexOptions.IgnoreCase)) return true;
             }
             return false;
         }

@@ -23,6 +23,7 @@ namespace BrineDor.Launcher.Tests {
 
         [Theory]
         [InlineData("Firmware path missing: C:\\fw", "fw", 14)]
+        [InlineData("Waiting to load firmware\r\nDL INIT Pass", "fw", 14)]
         [InlineData("Please choose download firmware", "fw", 16)]
         [InlineData("DL INIT Pass", "init", 20)]
         [InlineData("DL INIT Pass\r\nWaiting(Module Power On or Reset)", "power", 22)]
@@ -36,6 +37,7 @@ namespace BrineDor.Launcher.Tests {
             StatusFile.Write(log);
             Assert.Contains("\"percent\":" + percent + ",\"phase\":\"" + phase + "\"", Status());
             Assert.Contains("\"pass\":" + (phase == "pass" ? "true" : "false"), Status());
+            Assert.DoesNotMatch("[\\x00-\\x1f]", Status());
         }
 
         [Fact]
