@@ -7,13 +7,13 @@ using System.Threading;
 namespace BrineDor.Launcher {
     internal static class Win {
         public static string ClassName(IntPtr h) { var sb = new StringBuilder(256); Native.GetClassName(h, sb, 256); return sb.ToString(); }
-        public static string Title(IntPtr h) { var sb = new StringBuilder(512); Native.GetWindowText(h, sb, 512); return (sb.ToString() ?? "").Trim(); }
+        public static string Title(IntPtr h) { var sb = new StringBuilder(512); Native.GetWindowText(h, sb, 512); return sb.ToString().Trim(); }
         public static string CtrlText(IntPtr h) {
             if (h == IntPtr.Zero) return "";
             int n = Native.SendMessage(h, Native.WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero).ToInt32();
             var sb = new StringBuilder(Math.Max(n + 8, 64));
             Native.SendMessage(h, Native.WM_GETTEXT, (IntPtr)sb.Capacity, sb);
-            return (sb.ToString() ?? "").Trim();
+            return sb.ToString().Trim();
         }
         public static bool IsQFlashPid(uint pid) {
             if (pid == 0) return false;
@@ -93,7 +93,7 @@ namespace BrineDor.Launcher {
             for (int i = 0; i < count; i++) {
                 StringBuilder sb = new StringBuilder(256);
                 Native.SendMessage(combo, Native.CB_GETLBTEXT, (IntPtr)i, sb);
-                string item = (sb.ToString() ?? "").Trim();
+                string item = sb.ToString().Trim();
                 if (!TextMatches(item, wants)) continue;
                 Native.SendMessage(combo, Native.CB_SETCURSEL, (IntPtr)i, IntPtr.Zero);
                 Native.SendMessage(combo, Native.CB_SHOWDROPDOWN, IntPtr.Zero, IntPtr.Zero);
