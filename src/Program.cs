@@ -95,18 +95,17 @@ namespace BrineDor.Launcher {
                     }
                 }
 
-                string consoleTail = ConsoleDump.Read();
+                string cur = ConsoleDump.Read();
                 string gui = Gui.ReadLog();
-                string cur = consoleTail;
                 if (!string.IsNullOrEmpty(gui)) cur = string.IsNullOrEmpty(cur) ? gui : (gui + "\r\n" + cur);
                 // keep the latest non-empty snapshot so the status always has text to parse.
                 if (!string.IsNullOrEmpty(cur)) last = cur;
-                bool isPass = Regex.IsMatch(last ?? "",
+                bool isPass = Regex.IsMatch(last,
                     @"Download\s+Pass|FW (upgrade|download) success|(?:^|\n)\s*PASS\s*$",
                     RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 StatusFile.Write(last);
-                try { Io.WriteAllText(consoleFile, last ?? ""); } catch { }
-                try { Io.WriteAllText(Path.Combine(Path.GetTempPath(), "brinedor-console.txt"), last ?? ""); } catch { }
+                try { Io.WriteAllText(consoleFile, last); } catch { }
+                try { Io.WriteAllText(Path.Combine(Path.GetTempPath(), "brinedor-console.txt"), last); } catch { }
 
                 // Only PASS (or hard exit) ends the run. Never kill on failure/error.
                 if (isPass) {
@@ -115,7 +114,7 @@ namespace BrineDor.Launcher {
                     try { File.WriteAllText(Path.Combine(Job.Dir, "message.txt"),
                           "FW upgrade success.\r\nFW download success.\r\nDownload Pass\r\n", Encoding.ASCII); }
                     catch { }
-                    System.Threading.Thread.Sleep(1500);
+                    Thread.Sleep(1500);
                     try { if (!child.HasExited) child.Kill(); } catch { }
                     break;
                 }
@@ -123,7 +122,7 @@ namespace BrineDor.Launcher {
             }
 
             try { if (!child.HasExited) child.WaitForExit(3000); } catch { }
-            StatusFile.Write(last ?? "");
+            StatusFile.Write(last);
             LaunchLog.Write("orig done", "passed=" + passed);
             // Exit with the child's code when it did not pass.
             Environment.Exit(passed ? 0 : (child.HasExited ? child.ExitCode : 1));
