@@ -48,7 +48,7 @@ namespace BrineDor.Launcher {
             Job.ChildPid = (uint)child.Id;
 
             // When started by node or cmd, drive the QFlash GUI right away.
-            bool automate = ParentIsNode();
+            bool automate = ParentIsNodeOrCmd();
             if (automate) {
                 Gui.WaitReady(15000);
                 // Load firmware BEFORE clicking Start.
@@ -69,10 +69,10 @@ namespace BrineDor.Launcher {
                 if (StopFlag.IsRequested()) {
                     LaunchLog.Write("stop flag", "user stop childPid=" + Job.ChildPid);
                     try {
-                        string dbg0 = "{\"sessionId\":\"acbb57\",\"runId\":\"stop-qflash\",\"hypothesisId\":\"H3\"," +
+                        string payload = "{\"sessionId\":\"acbb57\",\"runId\":\"stop-qflash\",\"hypothesisId\":\"H3\"," +
                           "\"location\":\"Program.cs:stop-flag\",\"message\":\"launcher saw stop flag\"," +
                           "\"data\":{\"childPid\":" + Job.ChildPid + "},\"timestamp\":" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "}\n";
-                        Io.AppendAllText("C:\\Users\\operator\\Projects\\brinedor\\debug-acbb57.log", dbg0);
+                        Io.AppendAllText("C:\\Users\\operator\\Projects\\brinedor\\debug-acbb57.log", payload);
                     } catch { }
                     StatusFile.Write("Stopped by user");
                     StopFlag.KillChildAndOrig(child);
@@ -128,7 +128,7 @@ namespace BrineDor.Launcher {
             Environment.Exit(passed ? 0 : (child.HasExited ? child.ExitCode : 1));
         }
 
-        static bool ParentIsNode() {
+        static bool ParentIsNodeOrCmd() {
             try {
                 Native.PROCESS_BASIC_INFORMATION pbi = new Native.PROCESS_BASIC_INFORMATION();
                 int r;

@@ -10,7 +10,7 @@ namespace BrineDor.Launcher {
                     System.IO.Path.GetTempPath(), "brinedor-qflash-stop");
             }
         }
-        private static string PortPath {
+        private static string QFlashDirPath {
             get {
                 if (string.IsNullOrEmpty(Job.Dir)) return "";
                 return System.IO.Path.Combine(Job.Dir, "brinedor-qflash-stop");
@@ -18,12 +18,12 @@ namespace BrineDor.Launcher {
         }
         public static void Clear() {
             try { File.Delete(Path); } catch { }
-            try { string p = PortPath; if (p.Length > 0) File.Delete(p); } catch { }
+            try { string p = QFlashDirPath; if (p.Length > 0) File.Delete(p); } catch { }
         }
         public static bool IsRequested() {
             try {
                 if (File.Exists(Path)) return true;
-                string pp = PortPath;
+                string pp = QFlashDirPath;
                 return pp.Length > 0 && File.Exists(pp);
             }
             catch { return false; }
